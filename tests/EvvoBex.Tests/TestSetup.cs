@@ -15,7 +15,7 @@ internal static class TestSetup
     internal static void UseTemporaryAppData()
     {
         var dir = Directory.CreateTempSubdirectory("evvobex-tests-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(dir, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(dir, "data")).FullName);
     }
 }
