@@ -11,8 +11,7 @@ public partial class AccountView : UserControl
     {
         InitializeComponent();
 
-        // Each time the control loads, another PropertyChanged handler is added, so a view that
-        // loads again updates the text once per subscription.
+        // The control loads each time its tab is shown; the PropertyChanged handler is added once.
         this.Loaded += async (_, _) =>
         {
             if (DataContext is AppViewModel vm)
@@ -24,13 +23,16 @@ public partial class AccountView : UserControl
 
                 UpdateExpires();
 
-                vm.PropertyChanged += (_, args) =>
-                {
-                    if (args.PropertyName == nameof(AppViewModel.AccountStatus))
-                        UpdateExpires();
-                };
+                vm.PropertyChanged -= OnViewModelPropertyChanged;
+                vm.PropertyChanged += OnViewModelPropertyChanged;
             }
         };
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == nameof(AppViewModel.AccountStatus))
+            UpdateExpires();
     }
 
     private void UpdateExpires()

@@ -1,12 +1,15 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 using EvvoBex.Shared;
 
 namespace EvvoBex.App
 {
     /// <summary>
-    /// Stores the device token under %APPDATA%\EvvoBex and provides a stable device id.
+    /// Stores the device token under %APPDATA%\EvvoBex, encrypted for the current Windows user
+    /// (DPAPI), and provides a stable device id.
     /// </summary>
     public static class SecureStorage
     {
@@ -17,7 +20,10 @@ namespace EvvoBex.App
         public static void SaveDeviceToken(string token)
         {
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(TokenPath, token);
+            var bytes = Encoding.UTF8.GetBytes(token);
+            // Off Windows (the tests) there is no DPAPI, and the file is written as it is.
+            File.WriteAllBytes(TokenPath, OperatingSystem.IsWindows()
+                ? ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser) : bytes);
         }
 
         public static string? LoadDeviceToken()
@@ -25,7 +31,12 @@ namespace EvvoBex.App
             // Returns null for both a missing file and a blank one, so HasToken is false in either
             // case.
             if (!File.Exists(TokenPath)) return null;
-            var t = File.ReadAllText(TokenPath).Trim();
+            var bytes = File.ReadAllBytes(TokenPath);
+            // A token that an earlier version saved in plain text does not decrypt, and is read as
+            // it is.
+            try { if (OperatingSystem.IsWindows()) bytes = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser); }
+            catch (CryptographicException) { }
+            var t = Encoding.UTF8.GetString(bytes).Trim();
             return string.IsNullOrEmpty(t) ? null : t;
         }
 

@@ -16,6 +16,7 @@ public sealed class ServiceClient : IDisposable
     private StreamReader? _reader;
     private StreamWriter? _writer;
     private readonly object _lock = new();
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
     private CancellationTokenSource? _cts;
     private Task? _readLoopTask;
     private bool _disposed;
@@ -212,7 +213,7 @@ public sealed class ServiceClient : IDisposable
 
     /// <summary>
     /// Throws InvalidOperationException when there is no pipe. A write that fails on a broken pipe
-    /// surfaces as an IOException to the caller.
+    /// surfaces as an IOException to the caller. Writes from several threads go one at a time.
     /// </summary>
     private async Task SendCommandAsync(IpcCommand cmd)
     {
@@ -224,7 +225,9 @@ public sealed class ServiceClient : IDisposable
             throw new InvalidOperationException("Not connected to EvvoBex service");
         }
         var line = IpcSerializer.SerializeCommand(cmd);
-        await writer.WriteLineAsync(line);
+        await _writeLock.WaitAsync();
+        try { await writer.WriteLineAsync(line); }
+        finally { _writeLock.Release(); }
     }
 
     private void CleanupPipe()

@@ -71,9 +71,9 @@ public class VLogoControl : FrameworkElement
             // This fourth point at 70% of the height gives the right figure its slanted lower edge
             // instead of a point at the base.
             ctx.LineTo(new Point(w * 0.50, h * 0.70), true, false);
-
-            geo.Freeze();
-            return geo;
         }
+        // Frozen only once the context is closed, since closing it writes into the geometry.
+        geo.Freeze();
+        return geo;
     }
 }

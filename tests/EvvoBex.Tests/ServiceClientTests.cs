@@ -35,6 +35,10 @@ public class ServiceClientTests
         Assert.Equal(VpnStatus.Connecting, await Next());
         Assert.Equal(VpnStatus.Connected, await Next());
 
+        // A stats poll on another thread can overlap a user's command: each line arrives whole.
+        await Task.WhenAll(Enumerable.Range(0, 1000).Select(_ => Task.Run(client.SendGetStatusAsync)));
+        for (var i = 0; i < 1000; i++) Assert.Equal(VpnStatus.Connected, await Next());
+
         await client.SendGetStatsAsync();
         var stats = Assert.IsType<StatsEvent>(await Next());
         Assert.Equal("stealth", stats.Transport);
