@@ -50,9 +50,9 @@ public sealed class ServiceClient : IDisposable
         {
             try
             {
-                Log.Info("ServiceClient: connecting to pipe 'EvvoBex' (timeout=5000ms)...");
-                var pipe = new NamedPipeClientStream(".", "EvvoBex", PipeDirection.InOut, PipeOptions.Asynchronous);
-                await pipe.ConnectAsync(5000, ct);
+                Log.Info($"ServiceClient: connecting to pipe '{PipeConstants.PipeName}' (timeout={PipeConstants.ConnectTimeoutMs}ms)...");
+                var pipe = new NamedPipeClientStream(".", PipeConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                await pipe.ConnectAsync(PipeConstants.ConnectTimeoutMs, ct);
                 Log.Info("ServiceClient: pipe connected successfully");
 
                 // Reader and writer are published under the lock, so SendCommandAsync on another
@@ -105,7 +105,7 @@ public sealed class ServiceClient : IDisposable
             // The delay throws OperationCanceledException on cancel. Nothing catches it here, so
             // it ends the task, and Dispose's Wait swallows it.
             if (!ct.IsCancellationRequested)
-                await Task.Delay(1000, ct).ConfigureAwait(false);
+                await Task.Delay(PipeConstants.ReconnectDelayMs, ct).ConfigureAwait(false);
         }
     }
 
