@@ -11,7 +11,7 @@ namespace EvvoBex.App
     {
         private static readonly string Dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvvoBex");
-        private static readonly string Path_ = Path.Combine(Dir, "preferences.json");
+        private static readonly string FilePath = Path.Combine(Dir, "preferences.json");
 
         public bool PrivacyAccepted { get; set; } = false;
         public bool Insecure { get; set; } = false;
@@ -51,7 +51,7 @@ namespace EvvoBex.App
             // Any read or parse failure, and a file holding JSON null, yields a fresh instance
             // with defaults, so a corrupt file silently resets every setting, including
             // PrivacyAccepted.
-            try { if (File.Exists(Path_)) return JsonSerializer.Deserialize<Preferences>(File.ReadAllText(Path_)) ?? new(); }
+            try { if (File.Exists(FilePath)) return JsonSerializer.Deserialize<Preferences>(File.ReadAllText(FilePath)) ?? new(); }
             catch { }
             return new();
         }
@@ -66,7 +66,7 @@ namespace EvvoBex.App
                 var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
                 // Write failures are swallowed, so a failed save leaves the previous file in place
                 // without telling the caller.
-                File.WriteAllText(Path_, json);
+                File.WriteAllText(FilePath, json);
             }
             catch { }
         }
