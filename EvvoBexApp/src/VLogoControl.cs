@@ -20,37 +20,37 @@ public class VLogoControl : FrameworkElement
         if (w <= 0 || h <= 0) return;
 
         // Тень — полупрозрачный indigo
-        var accent1 = new LinearGradientBrush(
+        var shadowBrush = new LinearGradientBrush(
             Color.FromArgb(0x99, 0x3B, 0x5B, 0xDB),
             Color.FromArgb(0x66, 0x4A, 0x6C, 0xF7), 90);
-        accent1.Freeze();
+        shadowBrush.Freeze();
 
         // Основная фигура — яркий indigo
-        var accent2 = new LinearGradientBrush
+        var mainBrush = new LinearGradientBrush
         {
             StartPoint = new Point(0, 0),
             EndPoint = new Point(1, 1)
         };
-        accent2.GradientStops = new GradientStopCollection
+        mainBrush.GradientStops = new GradientStopCollection
         {
             new GradientStop(Color.FromRgb(0x63, 0x80, 0xFF), 0),
             new GradientStop(Color.FromRgb(0x4A, 0x6C, 0xF7), 0.5),
             new GradientStop(Color.FromRgb(0x7B, 0x9B, 0xFF), 1)
         };
-        accent2.Freeze();
+        mainBrush.Freeze();
 
         // Тень со смещением, затем основная фигура
-        var left = BuildVGeometry(w, h);
+        var shadow = BuildVGeometry(w, h);
         // The shadow shifts left and down in proportion to size: at 100×100 it moves by (-4, 3.5).
         dc.PushTransform(new TranslateTransform(-w * 0.04, h * 0.035));
-        dc.DrawGeometry(accent1, null, left);
+        dc.DrawGeometry(shadowBrush, null, shadow);
         // Pop must pair with the PushTransform above, or the main figure would inherit the shadow
         // offset.
         dc.Pop();
 
-        var right = BuildVGeometry(w, h);
+        var main = BuildVGeometry(w, h);
         // The main figure is drawn after the shadow so it lies on top of it.
-        dc.DrawGeometry(accent2, null, right);
+        dc.DrawGeometry(mainBrush, null, main);
     }
 
     private static StreamGeometry BuildVGeometry(double w, double h)
