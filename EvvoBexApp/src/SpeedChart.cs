@@ -63,8 +63,8 @@ public class SpeedChart : FrameworkElement
             // The scale never goes below 1024, so a run of tiny or zero values stays near the
             // baseline instead of filling the full height.
             var max = Math.Max(single.Max(), 1024);
-            double stepDouble = ActualWidth / (single.Length - 1);
-            DrawSeries(dc, single, max, ActualHeight, stepDouble, LineColor);
+            double step = ActualWidth / (single.Length - 1);
+            DrawSeries(dc, single, max, ActualHeight, step, LineColor);
             return;
         }
         var download = DownloadData;
