@@ -157,7 +157,7 @@ public class ApiClient
             throw new ApiException(wrapper.Error ?? $"Server error ({(int)resp.StatusCode})");
         }
 
-        return wrapper.Data!;
+        return wrapper.Data;
     }
 }
 
